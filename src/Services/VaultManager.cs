@@ -202,6 +202,14 @@ public class VaultManager
             }
         }
 
+        if (!string.IsNullOrEmpty(alertSmtpHost))
+        {
+            // Not awaited, as the registration alert.
+            _ = _emailNotifier.SendSecurityAlertAsync(
+                alertSmtpHost, alertSmtpPort, alertSmtpUser, alertSmtpPass,
+                user.Email, "Vault Unlocked", "Your encrypted vault was unlocked with your Master Password.");
+        }
+
         // 3. Derive 256-bit Master Key for decryption
         byte[] derivedKey = _encryptionService.DeriveKey(masterPassword, salt);
 
