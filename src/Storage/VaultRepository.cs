@@ -415,7 +415,8 @@ namespace PasswordKeeper.Core.Storage
                     Url = excluded.Url,
                     Category = excluded.Category,
                     Notes = excluded.Notes,
-                    UpdatedAt = excluded.UpdatedAt;";
+                    UpdatedAt = excluded.UpdatedAt
+                WHERE VaultItems.UserId = excluded.UserId;";
 
             // A null or empty Id means a new item and gets a fresh GUID. The generated Id is not
             // written back to the item.

@@ -31,6 +31,8 @@ public class VaultRepositoryTests
         await SaveItemAsync(vault, user.Id, "Mail", "first-pass", key);
         var stored = Assert.Single(await vault.Repository.GetEncryptedItemsForUserAsync(user.Id));
         await SaveItemAsync(vault, user.Id, "Webmail", "second-pass", key, stored.Id);
+        var other = await CreateUserAsync(vault, "dan@example.org");
+        await SaveItemAsync(vault, other.Id, "Taken", "other-pass", RandomNumberGenerator.GetBytes(32), stored.Id);
 
         Assert.False(string.IsNullOrEmpty(stored.Id));
         Assert.DoesNotContain("first-pass", stored.CiphertextPassword + stored.Nonce + stored.Tag);
