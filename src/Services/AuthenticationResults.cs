@@ -1,8 +1,3 @@
-using PasswordKeeper.Core.Models;
-using PasswordKeeper.Core.Storage;
-using PasswordKeeper.Core.Security;
-using OtpNet;
-
 namespace PasswordKeeper.Core.Services
 {
     public class UnlockResult
