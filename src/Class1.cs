@@ -1,7 +1,7 @@
 namespace PasswordKeeper.Core
 {
     /// <summary>
-    /// Empty type with no members; nothing in the shown code refers to it.
+    /// Empty type with no members; nothing refers to it.
     /// </summary>
     public class Class1
     {
